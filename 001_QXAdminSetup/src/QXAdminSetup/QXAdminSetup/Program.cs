@@ -18,6 +18,7 @@ namespace QXAdminSetup
             infoUpdate.WorkingDirectory = strUpdaterPath;
             infoUpdate.FileName = "QXUpdater.exe";
             infoUpdate.Arguments = strArg;
+            infoUpdate.UseShellExecute = true;
 
             Process processUpdate = Process.Start(infoUpdate);
         }
