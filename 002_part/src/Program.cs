@@ -19,6 +19,7 @@ namespace SteppingStone
 
         static void TraceLine(string msg, bool console)
         {
+            Trace.WriteLine(msg);
             if (console)
                 Console.WriteLine(msg);
         }
