@@ -20,7 +20,7 @@ namespace QXAdminSetup
             infoUpdate.Arguments = strArg;
             infoUpdate.UseShellExecute = true;
 
-            Process processUpdate = Process.Start(infoUpdate);
+            Process.Start(infoUpdate);
         }
     }
 }
