@@ -31,7 +31,7 @@ namespace SteppingStone
 
                 var me = Process.GetCurrentProcess();
                 _CurrentProcessId = me.Id;
-                var exe = Path.GetDirectoryName(me.MainModule.FileName);
+                var exeFolder = Path.GetDirectoryName(me.MainModule.FileName);
 
                 var ps = Process.GetProcessesByName(me.ProcessName);
                 foreach (var p in ps)
@@ -39,7 +39,7 @@ namespace SteppingStone
                     try
                     {
                         if (p.Id != me.Id
-                            && Path.GetDirectoryName(p.MainModule.FileName) == exe)
+                            && Path.GetDirectoryName(p.MainModule.FileName) == exeFolder)
                         {
                             Console.WriteLine("Other version of SteppingStone is running. Exit.");
                             return;
@@ -57,7 +57,7 @@ namespace SteppingStone
                 string name = null;
                 foreach (var x in UpdaterExeName)
                 {
-                    if (File.Exists(Path.Combine(exe, x)))
+                    if (File.Exists(Path.Combine(exeFolder, x)))
                     {
                         name = x;
                         break;
@@ -83,7 +83,7 @@ namespace SteppingStone
                     {
                         try
                         {
-                            if (Path.GetDirectoryName(x.MainModule.FileName) == exe)
+                            if (Path.GetDirectoryName(x.MainModule.FileName) == exeFolder)
                             {
                                 is_busy = true;
                                 TraceLine(string.Format("Sleep one second because {0} is still active.", name), false);
@@ -112,7 +112,7 @@ namespace SteppingStone
                 {
                     if (!string.IsNullOrEmpty(updateFolder))
                     {
-                        foreach (var x in Directory.GetFiles(Path.GetFullPath(exe), "*.hbm.xml"))
+                        foreach (var x in Directory.GetFiles(Path.GetFullPath(exeFolder), "*.hbm.xml"))
                         {
                             File.Delete(x);
                         }
