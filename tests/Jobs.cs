@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The jobs of ../shared/JOBS.md, each through the built program in a new folder.
+    // The jobs of QXAdminSetup and SteppingStone, each through the built program in a new folder.
     public class Jobs
     {
         // A new folder holding the built PROGRAM, and the stand-in under each name of STUBS, in their folders.
